@@ -10,6 +10,16 @@ using Newtonsoft.Json.Bson;
 namespace TelnoVo
 {
     /// <summary>
+    /// Told the bytes of the file downloaded so far.
+    /// </summary>
+    delegate void DownloadFileProgressCallback(ulong downloaded);
+
+    /// <summary>
+    /// Told once the final file is in place.
+    /// </summary>
+    delegate void DownloadFileCompleteCallback();
+
+    /// <summary>
     /// Downloads one file in chunks into the user's Downloads folder, resuming from a ".!nu"
     /// temporary file left by an earlier run.
     /// </summary>
@@ -44,7 +54,7 @@ namespace TelnoVo
         {
             // The target must stay inside the Downloads folder; a filename with ".." or a rooted
             // path resolves elsewhere and nothing is downloaded.
-            string fn = downloadDir + @"\" + filename;
+            string fn = Path.Combine(downloadDir, filename);
             if (!IsInsideDownloadDir(fn))
                 return;
             string tmpFn = fn + ".!nu";
