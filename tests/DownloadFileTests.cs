@@ -15,7 +15,6 @@ namespace TelnoVo.Tests
     {
         private const string Token = "secret";
         private readonly string home = Directory.CreateTempSubdirectory().FullName;
-        private readonly string served;
         private readonly string downloads;
         private readonly string baseUrl;
         private readonly DownloadServer server;
@@ -25,7 +24,7 @@ namespace TelnoVo.Tests
         {
             Environment.SetEnvironmentVariable("HOME", home);
             downloads = Path.Combine(home, "Downloads");
-            served = Directory.CreateDirectory(Path.Combine(home, "served")).FullName;
+            string served = Directory.CreateDirectory(Path.Combine(home, "served")).FullName;
             new Random(1).NextBytes(source);
             File.WriteAllBytes(Path.Combine(served, "7"), source);
 
